@@ -37,9 +37,9 @@ namespace evtaFen
             base.RowUpdatingMeasurementWPs(e, txn);
             if ((e.StatementType == StatementType.Insert) || (e.StatementType == StatementType.Delete))
             {
-                // Inserted rows have only proposed values and deleted rows only original ones, so
+                // Inserted rows hold their values as current and deleted rows only original ones, so
                 // the version follows the statement type.
-                DataRowVersion rowVer = (e.StatementType == StatementType.Insert) ? DataRowVersion.Proposed : DataRowVersion.Original;
+                DataRowVersion rowVer = (e.StatementType == StatementType.Insert) ? DataRowVersion.Current : DataRowVersion.Original;
                 DataTable dt = new DataTable("temp");
                 this.Datastore.FillDataTable(txn, dt, String.Format("Select MSRMNTId From alcPMMeasurements Where (MSRMNTGID = '{0}') and (MSRMNTProjGID = '{1}')", SqlQuote(e.Row["MSRMNTGID", rowVer]), SqlQuote(this.ProjGID)));
                 // A measurement not yet in the database for this project is skipped silently, but
