@@ -63,16 +63,17 @@ namespace evtaFen
         }
         protected override void RowUpdatingWBS(System.Data.Common.RowUpdatingEventArgs e, object txn)
         {
-            // Link rows are removed before the base handler runs; a work package not found exactly
-            // once in this project is left alone.
+            // Link rows are removed before the base handler runs; those of a work package not found
+            // exactly once in this project are left alone.
             if (e.StatementType == StatementType.Delete)
             {
                 DataTable dt = new DataTable("temp");
                 this.Datastore.FillDataTable(txn, dt, String.Format("Select ObjId From alcTMTrees Where (ObjGID = '{0}') and (ObjTreeRootGID = '{1}')", SqlQuote(e.Row["WPGID", DataRowVersion.Original]), SqlQuote(this.ProjGID)));
-                if (dt.Rows.Count != 1)
-                    return;
-                string cmd = String.Format("Delete From alcPMnmtxIds Where WPId = {0}", (int)dt.Rows[0]["ObjId"]);
-                this.Datastore.ExecScript(cmd, null, null, txn);
+                if (dt.Rows.Count == 1)
+                {
+                    string cmd = String.Format("Delete From alcPMnmtxIds Where WPId = {0}", (int)dt.Rows[0]["ObjId"]);
+                    this.Datastore.ExecScript(cmd, null, null, txn);
+                }
             }
             base.RowUpdatingWBS(e, txn);
         }
