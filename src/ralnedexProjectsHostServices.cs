@@ -71,7 +71,7 @@ namespace evtaFen
                 this.Datastore.FillDataTable(txn, dt, String.Format("Select ObjId From alcTMTrees Where (ObjGID = '{0}') and (ObjTreeRootGID = '{1}')", SqlQuote(e.Row["WPGID", DataRowVersion.Original]), SqlQuote(this.ProjGID)));
                 if (dt.Rows.Count == 1)
                 {
-                    string cmd = String.Format("Delete From alcPMnmtxIds Where WPId = {0}", (int)dt.Rows[0]["ObjId"]);
+                    string cmd = String.Format("Delete From alcPMnmtxIds Where WPId = {0}", dt.Rows[0]["ObjId"]);
                     this.Datastore.ExecScript(cmd, null, null, txn);
                 }
             }
